@@ -1,5 +1,4 @@
 using Horizon.Recording.Common.Credential;
-using Horizon.Recording.Common.Constants;
 using Horizon.Recording.Common.Types;
 using Microsoft.Deployment.WindowsInstaller;
 using System;
@@ -10,7 +9,6 @@ using System.Text;
 using System.Windows.Forms;
 using RestSharp;
 using Newtonsoft.Json;
-using Horizon.Recording.Common.Common;
 
 namespace Horizon.Recording.Agent.Registration
 {
@@ -111,6 +109,15 @@ namespace Horizon.Recording.Agent.Registration
                 session.Log("Begin Machine Registration");
                 session.Log("Attempting to connect to: {0}", session["SERVERADDRESSPROP"]);
 
+                string UILevel = session["UILevel"];
+
+                session.Log("UILevel: {0}", UILevel);
+
+                if (UILevel == "2" || UILevel == "3")
+                {
+                    IsSilent = true;
+                }
+
                 //Verify Server address
                 Uri uriOut = null;
                 string server = session["SERVERADDRESSPROP"];
@@ -161,15 +168,6 @@ namespace Horizon.Recording.Agent.Registration
                 if (session["MACHINEISTEMPLATE"] == "True")
                 {
                     isTemplate = true;
-                }
-
-                string UILevel = session["UILevel"];
-
-                session.Log("UILevel: {0}", UILevel);
-
-                if (UILevel == "2" || UILevel == "3")
-                {
-                    IsSilent = true;
                 }
 
 

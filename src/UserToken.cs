@@ -1,0 +1,7 @@
+namespace Horizon.Recording.Common.Types
+{
+    public class UserToken
+    {
+        public string jwt { get; set; }
+    }
+}
