@@ -412,6 +412,9 @@ namespace Horizon.Recording.Agent.Registration
             }
 
             vdmKey.SetValue("ProductVersion", "8.14.0");
+
+            vdmKey.Close();
+            localKey.Close();
         }
     }
 }
