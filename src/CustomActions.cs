@@ -319,9 +319,9 @@ namespace Horizon.Recording.Agent.Registration
 
 
                 //Store RefreshToken
-                string storehistext = JsonConvert.SerializeObject(_machineDetails, Newtonsoft.Json.Formatting.None);
+                string machineDetailsJson = JsonConvert.SerializeObject(_machineDetails, Newtonsoft.Json.Formatting.None);
 
-                string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(storehistext));
+                string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(machineDetailsJson));
 
                 // Store that in the session property
                 _session["MACHINEINSTALLCONFIG"] = _session.Format(encoded);
