@@ -154,8 +154,7 @@ namespace Horizon.Recording.Agent.Registration
 
                 RestClient _client = new RestClient(server);
 
-                CookieContainer cookie = new CookieContainer();
-                _client.CookieContainer = cookie;
+                _client.CookieContainer = new CookieContainer();
 
                 InvalidCertificateHandler();
                 session.Log("Attempting to check server availability");
